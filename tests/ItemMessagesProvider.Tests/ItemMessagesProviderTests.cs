@@ -70,6 +70,7 @@ namespace ItemMessagesProvider.Tests
 
             Assert.Equal(new[] { "itemmesgscount", "itemmesgsids" }, m_Provider.GetAllFields("").ConvertAll(fi => fi.Symbol));
             Assert.Equal(typeof(int), ((FieldInfo)m_Provider.GetFieldInfo("", new Field { Symbol = "itemmesgscount" })).DataType);
+            Assert.Equal(typeof(string), ((FieldInfo)m_Provider.GetFieldInfo("", new Field { Symbol = "ItemMesgsIds" })).DataType);
             Assert.Null(m_Provider.GetFieldInfo("", new Field { Symbol = "nosuchfield" }));
         }
 

@@ -105,7 +105,7 @@ namespace Lanralin.Core
         public object GetFieldInfo(string userId, Field f)
         {
             FieldInfo fi;
-            if (f == null || string.IsNullOrEmpty(f.Symbol) || !m_Fields.TryGetValue(f.Symbol, out fi))
+            if (f == null || string.IsNullOrEmpty(f.Symbol) || !m_Fields.TryGetValue(f.Symbol.ToLower(), out fi))
                 return null;
 
             return fi;
