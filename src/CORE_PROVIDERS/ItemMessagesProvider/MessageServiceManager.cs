@@ -182,14 +182,14 @@ namespace Lanralin.Core
             }
 
             LanralinSeurityMessage result = GetMessagesData(symbol, out err);
-            LanralinSeurityMessage result1 = null;
+            LanralinSeurityMessage issuerResult = null;
             object issuerNum = CoreServ.GetData(String.Empty, symbol, "issuer_num", null);
             if (issuerNum != null)
             {
                 string issuerErr = null;
-                result1 = GetMessagesData(issuerNum.ToString(), out issuerErr);
+                issuerResult = GetMessagesData(issuerNum.ToString(), out issuerErr);
             }
-            LanralinSeurityMessage mergedResult = MergeLanralinSecurityMessage(symbol, result, result1);
+            LanralinSeurityMessage mergedResult = MergeLanralinSecurityMessage(symbol, result, issuerResult);
 
             if (mergedResult == null)
             {
