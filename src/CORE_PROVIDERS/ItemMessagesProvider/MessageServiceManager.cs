@@ -145,8 +145,7 @@ namespace Lanralin.Core
                 Logger.WriteInfo("Try open channel to LanralinRssServer: {0} ", address.Uri.AbsoluteUri);
                 m_ServiceClient = new MessageServiceClient(lanralinBinding, address);
 
-                System.ServiceModel.Description.OperationDescriptionCollection col = m_ServiceClient.Endpoint.Contract.Operations;
-                foreach (OperationDescription oper in col)
+                foreach (OperationDescription oper in m_ServiceClient.Endpoint.Contract.Operations)
                 {
                     oper.Behaviors.Find<DataContractSerializerOperationBehavior>().MaxItemsInObjectGraph = int.MaxValue;
                 }
